@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
-using TDDiagnostics.Core.Backup;
-using TDDiagnostics.Core.Settings;
 
 namespace TDDiagnostics.Core.Crossgrade;
 

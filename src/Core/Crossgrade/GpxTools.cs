@@ -19,8 +19,8 @@ public sealed class GpxItem
     public double? ElevationMax { get; set; }
     public double ElevationUp { get; set; }
     public double ElevationDown { get; set; }
-    public (double Lat, double Lon)? First { get; set; }
-    public (double Lat, double Lon)? Last { get; set; }
+    public (double Latitude, double Longitude)? First { get; set; }
+    public (double Latitude, double Longitude)? Last { get; set; }
 
     /// <summary>What makes two items identical: name, distance, point count and —
     /// whenever tracks carry times — start and end instants, first and last
@@ -32,7 +32,7 @@ public sealed class GpxItem
             // Name, distance rounded to 2 places, and point count, e.g. "Ride|12.35|240".
             // Start/end times and first/last coordinates are appended when both of each pair
             // exist.
-            var parts = new List<string> { Name, Math.Round(DistanceKm, 2).ToString(CultureInfo.CurrentCulture), PointCount.ToString(CultureInfo.InvariantCulture) };
+            var parts = new List<string> { Name, Math.Round(DistanceKm, 2).ToString(CultureInfo.InvariantCulture), PointCount.ToString(CultureInfo.InvariantCulture) };
             if (Start is { } s && End is { } e)
             {
                 parts.Add(s.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture));

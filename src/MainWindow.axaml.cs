@@ -25,6 +25,19 @@ public partial class MainWindow : Window
         Closed += (_, _) => L.Changed -= Rebuild;
 
         DataFolderBox.Text = TdPaths.Default().DataFolder;
+        Tabs.SelectionChanged += TabShown;
+
+        PartLargeData.Content = PartText(BackupParts.LargeData);
+        PartDocuments.IsCheckedChanged += (_, _) => RefreshBackupTab();
+        RefreshBackupTab();
+    }
+
+    /// <summary>A tab that shows what it finds reads it again whenever it is shown.</summary>
+    private void TabShown(object? sender, SelectionChangedEventArgs e)
+    {
+        // Lists inside the tabs raise the same event; only the tab change itself counts.
+        if (e.Source != Tabs) return;
+        if (Tabs.SelectedItem == BackupTab) RefreshBackupTab();
     }
 
     // ───────────────────────────── language
@@ -126,5 +139,116 @@ public partial class MainWindow : Window
         if (analysis is null || Clipboard is null) return;
         await Clipboard.SetTextAsync(analysis.ToReport());
         Status.Text = L.T("Ui.ReportCopied");
+    }
+
+    // ───────────────────────────── Backup
+
+    private BackupManifest? restoreManifest;
+    private string? defaultBackupFolder;
+
+    private (CheckBox Box, BackupParts Part)[] BackupChoices =>
+    [
+        (PartDocuments, BackupParts.Documents), (PartLargeData, BackupParts.LargeData),
+        (PartTd7Database, BackupParts.Td7Database), (PartTd7Portable, BackupParts.Td7Portable),
+        (PartWindowsSettings, BackupParts.WindowsSettings),
+    ];
+
+    private static string PartText(BackupParts part) => part == BackupParts.LargeData
+        ? L.T("Ui.Part.LargeData", string.Join(", ", BackupService.LargeFolders))
+        : L.T("Ui.Part." + part);
+
+    private static string PartsText(BackupParts parts) => string.Join(", ",
+        Enum.GetValues<BackupParts>().Where(p => p != BackupParts.None && parts.HasFlag(p)).Select(PartText));
+
+    /// <summary>
+    /// Offers only the parts this installation has; the large folders only together with the data
+    /// folder. The target folder follows the data folder until the user types another.
+    /// </summary>
+    private void RefreshBackupTab()
+    {
+        var paths = Paths();
+        var available = new BackupService(paths).Available();
+        // A part that is not offered keeps its tick but is greyed out and left out of the backup.
+        foreach (var (box, part) in BackupChoices)
+            box.IsEnabled = available.HasFlag(part) && (part != BackupParts.LargeData || PartDocuments.IsChecked == true);
+        if (string.IsNullOrWhiteSpace(BackupFolderBox.Text) || BackupFolderBox.Text == defaultBackupFolder)
+            BackupFolderBox.Text = defaultBackupFolder = paths.BackupRoot;
+    }
+
+    private async void BrowseBackupFolder_Click(object? sender, RoutedEventArgs e) => await PickFolder(BackupFolderBox);
+
+    private async void CreateBackup_Click(object? sender, RoutedEventArgs e)
+    {
+        var parts = BackupChoices.Where(c => c.Box.IsEnabled && c.Box.IsChecked == true)
+            .Aggregate(BackupParts.None, (all, c) => all | c.Part);
+        if (parts == BackupParts.None)
+        {
+            await Dialogs.Info(this, L.T("Ui.Backup.CreateTitle"), L.T("Ui.NoPart"));
+            return;
+        }
+        var paths = Paths();
+        var folder = string.IsNullOrWhiteSpace(BackupFolderBox.Text) ? paths.BackupRoot : BackupFolderBox.Text.Trim();
+        var zip = Path.Combine(folder, BackupService.DefaultFileName(parts));
+        var manifest = await RunAsync(progress =>
+        {
+            Directory.CreateDirectory(folder);
+            return new BackupService(paths).Create(zip, parts, progress);
+        });
+        if (manifest is not null)
+            await Dialogs.Info(this, L.T("Ui.Backup.CreateTitle"), L.T("Ui.Backup.Done", zip, manifest.Files, manifest.Bytes / 1024.0 / 1024.0));
+    }
+
+    private async void BrowseRestoreFile_Click(object? sender, RoutedEventArgs e)
+    {
+        await PickFile(RestoreFileBox, "*.zip");
+        ReadBackup();
+    }
+
+    private void ReadBackup_Click(object? sender, RoutedEventArgs e) => ReadBackup();
+
+    /// <summary>Shows what the chosen backup holds and offers the parts this computer can restore.</summary>
+    private void ReadBackup()
+    {
+        restoreManifest = null;
+        RestoreParts.Children.Clear();
+        RestoreButton.IsEnabled = false;
+        var file = RestoreFileBox.Text?.Trim();
+        if (string.IsNullOrEmpty(file))
+        {
+            RestoreInfo.Text = L.T("Ui.NeedFile");
+            return;
+        }
+        try
+        {
+            restoreManifest = BackupService.ReadManifest(file);
+        }
+        catch (Exception ex)
+        {
+            RestoreInfo.Text = ex.Message;
+            return;
+        }
+        var m = restoreManifest;
+        RestoreInfo.Text = L.T("Ui.Restore.Info", m.Created, m.Machine, m.Platform, m.Tool, PartsText(m.Parts), m.Files, m.Bytes / 1024.0 / 1024.0);
+        var restorable = BackupService.Restorable(m);
+        foreach (var part in Enum.GetValues<BackupParts>().Where(p => p != BackupParts.None && restorable.HasFlag(p)))
+            RestoreParts.Children.Add(new CheckBox { Content = PartText(part), IsChecked = true, Tag = part });
+        RestoreButton.IsEnabled = RestoreParts.Children.Count > 0;
+    }
+
+    private async void Restore_Click(object? sender, RoutedEventArgs e)
+    {
+        if (restoreManifest is null || RestoreFileBox.Text is not { } text) return;
+        var parts = RestoreParts.Children.OfType<CheckBox>().Where(b => b.IsChecked == true)
+            .Aggregate(BackupParts.None, (all, b) => all | (BackupParts)b.Tag!);
+        if (parts == BackupParts.None)
+        {
+            await Dialogs.Info(this, L.T("Ui.Restore.Title"), L.T("Ui.NoPart"));
+            return;
+        }
+        var zip = text.Trim();
+        var paths = Paths();
+        if (!await Dialogs.Confirm(this, L.T("Ui.Restore.Title"), L.T("Ui.Restore.Confirm", PartsText(parts), paths.DataFolder, paths.BackupRoot))) return;
+        var notes = await RunAsync(progress => new BackupService(paths).Restore(zip, parts, progress));
+        if (notes is not null) await Dialogs.Info(this, L.T("Ui.Restore.Title"), notes);
     }
 }

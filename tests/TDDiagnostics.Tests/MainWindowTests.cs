@@ -63,6 +63,34 @@ public sealed class MainWindowTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void Backup_tab_writes_a_backup_and_reads_it_back()
+    {
+        using var install = new TempInstall();
+        TempInstall.CreateDatabase(install.Paths.SqliteDatabase);
+        var window = new MainWindow();
+        window.Show();
+        window.DataFolderBox.Text = install.Paths.DataFolder;
+        window.Tabs.SelectedItem = window.BackupTab;
+        Assert.Equal(install.Paths.BackupRoot, window.BackupFolderBox.Text);
+        Assert.True(window.PartDocuments.IsChecked);
+        Assert.False(window.PartTd7Portable.IsEnabled);
+
+        Click(window.CreateBackupButton);
+        WaitFor(() => Directory.Exists(install.Paths.BackupRoot) && Directory.GetFiles(install.Paths.BackupRoot, "TD-Sicherung-*.zip").Length == 1);
+        window.RestoreFileBox.Text = Directory.GetFiles(install.Paths.BackupRoot, "*.zip")[0];
+        Click(window.ReadBackupButton);
+
+        Assert.Equal(BackupParts.Documents, Assert.IsType<CheckBox>(Assert.Single(window.RestoreParts.Children)).Tag);
+        Assert.True(window.RestoreButton.IsEnabled);
+
+        window.RestoreFileBox.Text = "";
+        Click(window.ReadBackupButton);
+        Assert.Equal(L.T("Ui.NeedFile"), window.RestoreInfo.Text);
+        Assert.False(window.RestoreButton.IsEnabled);
+        window.Close();
+    }
+
     internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Lets the UI thread run until the background work is in.</summary>

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TDDiagnostics.Core;
+using TDDiagnostics.Core.Crossgrade;
 
 namespace TDDiagnostics;
 
@@ -30,6 +31,10 @@ public partial class MainWindow : Window
         PartLargeData.Content = PartText(BackupParts.LargeData);
         PartDocuments.IsCheckedChanged += (_, _) => RefreshBackupTab();
         RefreshBackupTab();
+
+        TargetBox.ItemsSource = Targets.Select(p => L.T(new Variant(p, Folders.Current()).NameKey)).ToList();
+        TargetBox.SelectionChanged += (_, _) => TargetFolder.Text = L.T("Ui.Cross.WritesTo", TargetRoot(Target()));
+        TargetBox.SelectedIndex = 0;
     }
 
     /// <summary>A tab that shows what it finds reads it again whenever it is shown.</summary>
@@ -250,5 +255,71 @@ public partial class MainWindow : Window
         if (!await Dialogs.Confirm(this, L.T("Ui.Restore.Title"), L.T("Ui.Restore.Confirm", PartsText(parts), paths.DataFolder, paths.BackupRoot))) return;
         var notes = await RunAsync(progress => new BackupService(paths).Restore(zip, parts, progress));
         if (notes is not null) await Dialogs.Info(this, L.T("Ui.Restore.Title"), notes);
+    }
+
+    // ───────────────────────────── Crossgrade
+
+    private CrossgradeManifest? package;
+
+    /// <summary>The editions to import into, this machine's TD edition first.</summary>
+    private static readonly Product[] Targets =
+        [.. Enum.GetValues<Product>().OrderBy(p => p != (OperatingSystem.IsWindows() ? Product.TdWpf : Product.TdAvalonia))];
+
+    private Variant Target() => new(Targets[Math.Max(0, TargetBox.SelectedIndex)], Folders.Current());
+
+    /// <summary>Where an import into the edition lands: the TD data folder, or the GSR archive.</summary>
+    private static string TargetRoot(Variant target) => target.IsTd ? target.DataRoot : target.ArchiveRoot;
+
+    private async void BrowsePackage_Click(object? sender, RoutedEventArgs e)
+    {
+        await PickFile(PackageBox, "*.zip");
+        ReadPackage();
+    }
+
+    private void ReadPackage_Click(object? sender, RoutedEventArgs e) => ReadPackage();
+
+    /// <summary>Shows where the package comes from and what it holds, with a choice per part.</summary>
+    private void ReadPackage()
+    {
+        package = null;
+        PackageParts.Children.Clear();
+        ImportButton.IsEnabled = false;
+        var file = PackageBox.Text?.Trim();
+        if (string.IsNullOrEmpty(file))
+        {
+            PackageInfo.Text = L.T("Ui.NeedFile");
+            return;
+        }
+        try
+        {
+            package = Crossgrade.ReadManifest(file);
+        }
+        catch (Exception ex)
+        {
+            PackageInfo.Text = ex.Message;
+            return;
+        }
+        PackageInfo.Text = L.T("Ui.Cross.Info", L.T("X.Product." + package.Source), package.Created, package.Machine, package.Summary());
+        foreach (var part in Enum.GetValues<CrossParts>().Where(p => p is not (CrossParts.None or CrossParts.All) && package.Parts.HasFlag(p)))
+            PackageParts.Children.Add(new CheckBox { Content = L.T("Ui.CrossPart." + part), IsChecked = true, Tag = part });
+        ImportButton.IsEnabled = PackageParts.Children.Count > 0;
+    }
+
+    private async void Import_Click(object? sender, RoutedEventArgs e)
+    {
+        if (package is null || PackageBox.Text is not { } text) return;
+        var parts = PackageParts.Children.OfType<CheckBox>().Where(b => b.IsChecked == true)
+            .Aggregate(CrossParts.None, (all, b) => all | (CrossParts)b.Tag!);
+        if (parts == CrossParts.None)
+        {
+            await Dialogs.Info(this, L.T("Ui.Cross.Title"), L.T("Ui.NoPart"));
+            return;
+        }
+        var zip = text.Trim();
+        var target = Target();
+        var confirm = L.T("Ui.Cross.Confirm", L.T(target.NameKey), TargetRoot(target), Path.Combine(target.DataRoot, "TDD-Sicherungen"));
+        if (!await Dialogs.Confirm(this, L.T("Ui.Cross.Title"), confirm)) return;
+        var report = await RunAsync(progress => new CrossgradeImporter(target).Import(zip, parts, progress));
+        if (report is not null) await Dialogs.Info(this, L.T("Ui.Cross.Title"), report);
     }
 }

@@ -5,11 +5,14 @@ namespace TDDiagnostics.Core.Crossgrade;
 /// </summary>
 public sealed record Folders(string Documents, string AppData, string LocalAppData)
 {
-    /// <summary>The folders of the user running this program.</summary>
+    /// <summary>
+    /// The folders of the user running this program, also where they do not exist yet (an import
+    /// creates what it needs).
+    /// </summary>
     public static Folders Current() => new(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify));
 }
 
 /// <summary>

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TDDiagnostics.Core;
+using TDDiagnostics.Core.Cloud;
 using TDDiagnostics.Core.Crossgrade;
 
 namespace TDDiagnostics;
@@ -35,7 +36,15 @@ public partial class MainWindow : Window
         TargetBox.ItemsSource = Targets.Select(p => L.T(new Variant(p, Folders.Current()).NameKey)).ToList();
         TargetBox.SelectionChanged += (_, _) => TargetFolder.Text = L.T("Ui.Cross.WritesTo", TargetRoot(Target()));
         TargetBox.SelectedIndex = 0;
+
+        license = FoundLicense.Find(new Variant(ThisTd, Folders.Current()));
+        CloudLock.IsVisible = license is null;
+        CloudPanel.IsVisible = license is not null;
+        if (license is not null) CloudLicense.Text = ExpiryText(license.ExpiresOn);
     }
+
+    /// <summary>This machine's TD edition: the WPF one on Windows, else the Avalonia one.</summary>
+    private static Product ThisTd => OperatingSystem.IsWindows() ? Product.TdWpf : Product.TdAvalonia;
 
     /// <summary>A tab that shows what it finds reads it again whenever it is shown.</summary>
     private void TabShown(object? sender, SelectionChangedEventArgs e)
@@ -263,7 +272,7 @@ public partial class MainWindow : Window
 
     /// <summary>The editions to import into, this machine's TD edition first.</summary>
     private static readonly Product[] Targets =
-        [.. Enum.GetValues<Product>().OrderBy(p => p != (OperatingSystem.IsWindows() ? Product.TdWpf : Product.TdAvalonia))];
+        [.. Enum.GetValues<Product>().OrderBy(p => p != ThisTd)];
 
     private Variant Target() => new(Targets[Math.Max(0, TargetBox.SelectedIndex)], Folders.Current());
 
@@ -321,5 +330,28 @@ public partial class MainWindow : Window
         if (!await Dialogs.Confirm(this, L.T("Ui.Cross.Title"), confirm)) return;
         var report = await RunAsync(progress => new CrossgradeImporter(target).Import(zip, parts, progress));
         if (report is not null) await Dialogs.Info(this, L.T("Ui.Cross.Title"), report);
+    }
+
+    // ───────────────────────────── Cloud
+
+    private readonly FoundLicense? license;
+
+    /// <summary>The last cloud inventory loaded, for the Search and Statistics tabs.</summary>
+    private CloudSnapshot? cloud;
+
+    private static string ExpiryText(DateTime? expiresOn) =>
+        expiresOn is { } date ? L.T("Ui.Cloud.Expires", date) : L.T("Ui.Cloud.NoExpiry");
+
+    private async void LoadCloud_Click(object? sender, RoutedEventArgs e)
+    {
+        if (license is null) return;
+        var snapshot = await RunAsync(progress => new CloudClient(license).FetchAsync(progress).GetAwaiter().GetResult());
+        if (snapshot is null) return;
+        cloud = snapshot;
+        var lines = Enum.GetValues<CloudArea>()
+            .Select(area => $"{L.T("I.Place." + InventoryItem.PlaceOf(area))}: {snapshot.Items.Count(i => i.Area == area):N0}")
+            .Append(ExpiryText(snapshot.ExpiresOn))
+            .Concat(snapshot.Warnings.Select(w => "⚠ " + w));
+        CloudResult.Text = string.Join("\n", lines);
     }
 }

@@ -6,7 +6,11 @@ using TDDiagnostics.Core.Crossgrade;
 
 namespace TDDiagnostics.Tests;
 
-/// <summary>Importing a transfer package, as the Crossgrade tab runs it, on temp Folders.</summary>
+/// <summary>
+/// Importing a transfer package, as the Crossgrade tab runs it, on temp Folders. Serial, since the
+/// reports are compared in the current language.
+/// </summary>
+[Collection(Serial.Name)]
 public sealed class CrossgradeTests : IDisposable
 {
     private readonly TempInstall install = new();

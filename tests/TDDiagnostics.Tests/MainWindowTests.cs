@@ -11,13 +11,16 @@ namespace TDDiagnostics.Tests;
 public sealed class MainWindowTests
 {
     [AvaloniaFact]
-    public void Window_opens_with_its_seven_tabs()
+    public void Window_opens_with_its_seven_tabs_and_the_cloud_locked()
     {
         var window = new MainWindow();
         window.Show();
 
         Assert.Equal(7, window.Tabs.ItemCount);
         Assert.Equal(TdPaths.Default().DataFolder, window.DataFolderBox.Text);
+        // No TD licence on this computer: the Cloud tab shows the lock and offers no request.
+        Assert.True(window.CloudLock.IsVisible);
+        Assert.False(window.CloudPanel.IsVisible);
         window.Close();
     }
 

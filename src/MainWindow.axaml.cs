@@ -1,6 +1,9 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TDDiagnostics.Core;
@@ -41,6 +44,15 @@ public partial class MainWindow : Window
         CloudLock.IsVisible = license is null;
         CloudPanel.IsVisible = license is not null;
         if (license is not null) CloudLicense.Text = ExpiryText(license.ExpiresOn);
+
+        foreach (var place in Enum.GetValues<Place>())
+        {
+            var pill = new ToggleButton { Content = L.T("I.Place." + place), IsChecked = true, Tag = place, Margin = new Avalonia.Thickness(0, 0, 6, 6) };
+            pill.Classes.Add("pill");
+            pill.IsCheckedChanged += (_, _) => RefreshSearch();
+            PlacePills.Children.Add(pill);
+        }
+        QueryBox.TextChanged += (_, _) => RefreshSearch();
     }
 
     /// <summary>This machine's TD edition: the WPF one on Windows, else the Avalonia one.</summary>
@@ -52,6 +64,7 @@ public partial class MainWindow : Window
         // Lists inside the tabs raise the same event; only the tab change itself counts.
         if (e.Source != Tabs) return;
         if (Tabs.SelectedItem == BackupTab) RefreshBackupTab();
+        if (Tabs.SelectedItem == SearchTab || Tabs.SelectedItem == StatisticsTab) _ = GatherAsync();
     }
 
     // ───────────────────────────── language
@@ -353,5 +366,80 @@ public partial class MainWindow : Window
             .Append(ExpiryText(snapshot.ExpiresOn))
             .Concat(snapshot.Warnings.Select(w => "⚠ " + w));
         CloudResult.Text = string.Join("\n", lines);
+        await GatherAsync();
+    }
+
+    // ───────────────────────────── Search and Statistics
+
+    private List<InventoryItem> inventory = [];
+
+    /// <summary>Gathers the inventory again and shows it on both tabs.</summary>
+    private async Task GatherAsync()
+    {
+        var paths = Paths();
+        // Both GSR editions keep their archive in the same folder.
+        var gsr = new Variant(Product.GsrAvalonia, Folders.Current());
+        var snapshot = cloud;
+        if (await RunAsync(_ => Inventory.Gather(paths, gsr, snapshot)) is not { } items) return;
+        inventory = items;
+        RefreshSearch();
+        RefreshStatistics();
+    }
+
+    private void RefreshSearch()
+    {
+        var places = PlacePills.Children.OfType<ToggleButton>().Where(p => p.IsChecked == true).Select(p => (Place)p.Tag!).ToHashSet();
+        var found = Inventory.Search(inventory, QueryBox.Text, places);
+        ResultList.ItemsSource = found;
+        SearchCount.Text = L.T("Ui.Search.Count", found.Count, inventory.Count);
+    }
+
+    private void RefreshStatistics()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        var first = culture.DateTimeFormat.FirstDayOfWeek;
+        var stats = InventoryStats.Of(inventory, DateTime.Now, first);
+        IBrush Brush(int index) => new SolidColorBrush(ChartPalette.Series[index % ChartPalette.Series.Length]);
+        var up = Brush(2);
+        string Delta(int count) => count > 0 ? L.T("Ui.Stats.Delta", count, InventoryStats.RecentDays) : string.Empty;
+        var hint = L.T("Ui.Stats.Hint");
+        KpiList.ItemsSource = new[]
+        {
+            new KpiTile(L.T("Ui.Stats.Tracks"), stats.Tracks.ToString("N0"), Delta(stats.NewTracks), Brush(0), up, hint),
+            new KpiTile(L.T("Ui.Stats.Routes"), stats.Routes.ToString("N0"), Delta(stats.NewRoutes), Brush(1), up, hint),
+            new KpiTile(L.T("Ui.Stats.Pois"), stats.Pois.ToString("N0"), Delta(stats.NewPois), Brush(3), up, hint),
+            new KpiTile(L.T("Ui.Stats.Km"), stats.TrackKm.ToString("N0"),
+                stats.NewTrackKm > 0 ? L.T("Ui.Stats.DeltaKm", stats.NewTrackKm, InventoryStats.RecentDays) : string.Empty, Brush(4), up, hint),
+        };
+        PlaceDonut.Update(stats.PerPlace.Select(p => (L.T("I.Place." + p.Place), (double)p.Count, ChartPalette.Series[(int)p.Place % ChartPalette.Series.Length])).ToList());
+        var days = culture.DateTimeFormat.AbbreviatedDayNames;
+        StartHeatmap.Update(stats.WeekdayHour, Enumerable.Range(0, 7).Select(d => days[((int)first + d) % 7]).ToArray());
+        MonthBars.Update(stats.Months.Select(m => m.ToString("MMM yy", culture)).ToArray(),
+            stats.PerMonth.Select((kind, i) => new ChartSeries(L.T("I.Kind." + kind.Key), ChartPalette.Series[i], kind.Value)).ToList());
+        var longest = stats.Longest.Select(i => i.DistanceKm!.Value).DefaultIfEmpty(1).Max();
+        var mostUsed = stats.TopHashTags.Select(t => t.Count).DefaultIfEmpty(1).Max();
+        RankList.ItemsSource = new[]
+        {
+            new RankCard(L.T("Ui.Stats.Longest"), stats.Longest.Select(i => new RankRow(i.Name, i.DistanceText, i.DistanceKm!.Value / longest, Brush(0))).ToList()),
+            new RankCard(L.T("Ui.Stats.TopTags"), stats.TopHashTags.Select(t => new RankRow(t.Tag, t.Count.ToString("N0"), t.Count / (double)mostUsed, Brush(3))).ToList()),
+        };
+    }
+
+    private async void DownloadGpx_Click(object? sender, RoutedEventArgs e)
+    {
+        if (license is null || (sender as Control)?.DataContext is not InventoryItem { Cloud: { } item }) return;
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = L.T("Ui.Search.Download"), SuggestedFileName = GpxTools.SafeFileName(item.Name) + ".gpx", DefaultExtension = "gpx",
+        });
+        if (file?.TryGetLocalPath() is not { } path) return;
+        var text = await RunAsync(_ => new CloudClient(license).DownloadGpxAsync(item).GetAwaiter().GetResult());
+        if (text is null)
+        {
+            await Dialogs.Info(this, L.T("Ui.Search.Download"), L.T("Ui.Search.DownloadFailed", item.Name));
+            return;
+        }
+        await File.WriteAllTextAsync(path, text);
+        Status.Text = L.T("Ui.Search.Saved", path);
     }
 }

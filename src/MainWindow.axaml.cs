@@ -53,6 +53,8 @@ public partial class MainWindow : Window
             PlacePills.Children.Add(pill);
         }
         QueryBox.TextChanged += (_, _) => RefreshSearch();
+
+        HelpList.ItemsSource = HelpSection.All();
     }
 
     /// <summary>This machine's TD edition: the WPF one on Windows, else the Avalonia one.</summary>

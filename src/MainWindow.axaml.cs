@@ -121,6 +121,38 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Reads the file named in the box: shows what it holds (or why it cannot be read, or that a
+    /// file is needed) and offers a ticked box per part; the run button is enabled when there is one.
+    /// </summary>
+    private static T? ReadChosenFile<T>(TextBox box, TextBlock info, Panel parts, Button run, Func<string, T> read,
+        Func<T, string> describe, Func<T, IEnumerable<(string Text, object Part)>> offer) where T : class
+    {
+        parts.Children.Clear();
+        run.IsEnabled = false;
+        var file = box.Text?.Trim();
+        if (string.IsNullOrEmpty(file))
+        {
+            info.Text = L.T("Ui.NeedFile");
+            return null;
+        }
+        T manifest;
+        try
+        {
+            manifest = read(file);
+        }
+        catch (Exception ex)
+        {
+            info.Text = ex.Message;
+            return null;
+        }
+        info.Text = describe(manifest);
+        foreach (var (text, part) in offer(manifest))
+            parts.Children.Add(new CheckBox { Content = text, IsChecked = true, Tag = part });
+        run.IsEnabled = parts.Children.Count > 0;
+        return manifest;
+    }
+
     /// <summary>Fills the box with a folder the user picks.</summary>
     private async Task PickFolder(TextBox box)
     {
@@ -236,33 +268,10 @@ public partial class MainWindow : Window
     private void ReadBackup_Click(object? sender, RoutedEventArgs e) => ReadBackup();
 
     /// <summary>Shows what the chosen backup holds and offers the parts this computer can restore.</summary>
-    private void ReadBackup()
-    {
-        restoreManifest = null;
-        RestoreParts.Children.Clear();
-        RestoreButton.IsEnabled = false;
-        var file = RestoreFileBox.Text?.Trim();
-        if (string.IsNullOrEmpty(file))
-        {
-            RestoreInfo.Text = L.T("Ui.NeedFile");
-            return;
-        }
-        try
-        {
-            restoreManifest = BackupService.ReadManifest(file);
-        }
-        catch (Exception ex)
-        {
-            RestoreInfo.Text = ex.Message;
-            return;
-        }
-        var m = restoreManifest;
-        RestoreInfo.Text = L.T("Ui.Restore.Info", m.Created, m.Machine, m.Platform, m.Tool, PartsText(m.Parts), m.Files, m.Bytes / 1024.0 / 1024.0);
-        var restorable = BackupService.Restorable(m);
-        foreach (var part in Enum.GetValues<BackupParts>().Where(p => p != BackupParts.None && restorable.HasFlag(p)))
-            RestoreParts.Children.Add(new CheckBox { Content = PartText(part), IsChecked = true, Tag = part });
-        RestoreButton.IsEnabled = RestoreParts.Children.Count > 0;
-    }
+    private void ReadBackup() => restoreManifest = ReadChosenFile(RestoreFileBox, RestoreInfo, RestoreParts, RestoreButton,
+        BackupService.ReadManifest,
+        m => L.T("Ui.Restore.Info", m.Created, m.Machine, m.Platform, m.Tool, PartsText(m.Parts), m.Files, m.Bytes / 1024.0 / 1024.0),
+        m => Enum.GetValues<BackupParts>().Where(p => p != BackupParts.None && BackupService.Restorable(m).HasFlag(p)).Select(p => (PartText(p), (object)p)));
 
     private async void Restore_Click(object? sender, RoutedEventArgs e)
     {
@@ -303,31 +312,10 @@ public partial class MainWindow : Window
     private void ReadPackage_Click(object? sender, RoutedEventArgs e) => ReadPackage();
 
     /// <summary>Shows where the package comes from and what it holds, with a choice per part.</summary>
-    private void ReadPackage()
-    {
-        package = null;
-        PackageParts.Children.Clear();
-        ImportButton.IsEnabled = false;
-        var file = PackageBox.Text?.Trim();
-        if (string.IsNullOrEmpty(file))
-        {
-            PackageInfo.Text = L.T("Ui.NeedFile");
-            return;
-        }
-        try
-        {
-            package = Crossgrade.ReadManifest(file);
-        }
-        catch (Exception ex)
-        {
-            PackageInfo.Text = ex.Message;
-            return;
-        }
-        PackageInfo.Text = L.T("Ui.Cross.Info", L.T("X.Product." + package.Source), package.Created, package.Machine, package.Summary());
-        foreach (var part in Enum.GetValues<CrossParts>().Where(p => p is not (CrossParts.None or CrossParts.All) && package.Parts.HasFlag(p)))
-            PackageParts.Children.Add(new CheckBox { Content = L.T("Ui.CrossPart." + part), IsChecked = true, Tag = part });
-        ImportButton.IsEnabled = PackageParts.Children.Count > 0;
-    }
+    private void ReadPackage() => package = ReadChosenFile(PackageBox, PackageInfo, PackageParts, ImportButton,
+        Crossgrade.ReadManifest,
+        m => L.T("Ui.Cross.Info", L.T("X.Product." + m.Source), m.Created, m.Machine, m.Summary()),
+        m => Enum.GetValues<CrossParts>().Where(p => p is not (CrossParts.None or CrossParts.All) && m.Parts.HasFlag(p)).Select(p => (L.T("Ui.CrossPart." + p), (object)p)));
 
     private async void Import_Click(object? sender, RoutedEventArgs e)
     {

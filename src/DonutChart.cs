@@ -45,9 +45,9 @@ public sealed class DonutChart : Control
                 // backwards. A lone slice ends just short of a full turn, because an arc whose
                 // ends coincide draws nothing.
                 var end = angle + Math.Max(sweep - 0.01, 0.001); // slight gap between arcs
-                // Without the large-arc flag, a slice over half the ring would take the short way
-                // round.
-                var large = sweep > Math.PI;
+                // Without the large-arc flag, an arc over half the ring would take the short way
+                // round; it follows the trimmed arc, as drawn.
+                var large = end - angle > Math.PI;
                 ctx.BeginFigure(Polar(center, outer, angle), true);
                 ctx.ArcTo(Polar(center, outer, end), new Size(outer, outer), 0,
                     large, SweepDirection.Clockwise);

@@ -53,11 +53,19 @@ public sealed class Analyzer
         AnalyzeSqlite(result);
         Compare(result);
         // File checks read the record tables, so they run only when the SQLite database exists and
-        // is initialized.
+        // is initialized; a database that fails while they read it is reported as unreadable.
         if (result.SqliteInitialized)
         {
             progress?.Invoke(L.T("P.CheckFiles"));
-            AnalyzeFiles(result);
+            try { AnalyzeFiles(result); }
+            catch (Exception ex)
+            {
+                // The same failure, already met while counting, is listed only once.
+                var unreadable = new Finding(Severity.Error, L.T("F.Td8Unreadable.Title"),
+                    paths.SqliteDatabase + "\n" + L.T("F.Error", ex.Message),
+                    result.LegacyCounts != null ? RepairKind.RemigrateFromLocalDb : null);
+                if (!result.Findings.Contains(unreadable)) result.Findings.Add(unreadable);
+            }
         }
 
         // Finding severities are ordered, so this holds when nothing is worse than Info. In that
@@ -142,7 +150,7 @@ public sealed class Analyzer
                     L.T("F.NeverMigrated.Detail", paths.SqliteDatabase)));
             else
                 result.Findings.Add(new Finding(Severity.Info, L.T("F.NoTd8.Title"),
-                    L.T("F.NoDataFolder.Detail", paths.SqliteDatabase)));
+                    L.T("F.NoTd8.Detail", paths.SqliteDatabase)));
             return;
         }
         try

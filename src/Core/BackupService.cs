@@ -401,11 +401,12 @@ public sealed class BackupService(
         var filename = name;
         // The set tracks names per kind, so two different files both named "a.jpg" under the same
         // kind become "a.jpg" and "a-42.jpg", using the row id of the second; Workspace files all
-        // pass id 0.
+        // pass id 0, so a third "a.jpg" with the same id becomes "a-0-2.jpg".
         if (!externalNames.Add(kind + "/" + filename))
         {
             filename = $"{Path.GetFileNameWithoutExtension(name)}-{id}{Path.GetExtension(name)}";
-            externalNames.Add(kind + "/" + filename);
+            for (var n = 2; !externalNames.Add(kind + "/" + filename); n++)
+                filename = $"{Path.GetFileNameWithoutExtension(name)}-{id}-{n}{Path.GetExtension(name)}";
         }
         var entry = "External/" + kind + "/" + filename;
 

@@ -29,16 +29,15 @@ public static class LocalDb
                 UseShellExecute = false,
                 CreateNoWindow = true,
             })!;
-            // Both streams are read to the end before waiting, so the timeout only counts after
-            // the output has closed; stderr is read after stdout, which can block if stderr fills
-            // first.
-            var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-            if (!process.WaitForExit(30_000))
+            // Both streams are read while the process runs, so neither can fill up and block it,
+            // and the timeout covers the exit as well as the closing of both streams.
+            var output = Task.WhenAll(process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEndAsync());
+            if (!Task.WhenAll(output, process.WaitForExitAsync()).Wait(30_000))
             {
                 return (-1, "timeout");
             }
 
-            return (process.ExitCode, output.Trim());
+            return (process.ExitCode, string.Concat(output.Result).Trim());
         }
         catch (Win32Exception)
         {

@@ -32,9 +32,9 @@ public static class PortablePath
         return file.Length == 0 ? null : file;
     }
 
-    /// <summary>Whether the path is anchored to a filesystem root: a drive letter, a UNC share or a
-    /// leading slash.</summary>
-    public static bool IsRooted(string value) => value.Length >= 3 && char.IsLetter(value[0]) && value[1] == ':' || value.StartsWith('/') || value.StartsWith("\\\\");
+    /// <summary>Whether the path is anchored to a filesystem root: a drive letter with its separator,
+    /// a UNC share or a leading slash.</summary>
+    public static bool IsRooted(string value) => value.Length >= 3 && char.IsLetter(value[0]) && value[1] == ':' && value[2] is '\\' or '/' || value.StartsWith('/') || value.StartsWith("\\\\");
 
     /// <summary>Whether the value carries a directory or drive part.</summary>
     public static bool HasDirectory(string value) => value.IndexOfAny(['\\', '/', ':']) >= 0;

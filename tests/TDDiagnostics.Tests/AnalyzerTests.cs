@@ -51,6 +51,23 @@ public sealed class AnalyzerTests : IDisposable
     }
 
     [Fact]
+    public void Damaged_database_is_reported_once_instead_of_ending_the_analysis()
+    {
+        TempInstall.CreateDatabase(Paths.SqliteDatabase);
+        for (var i = 0; i < 100; i++)
+            TempInstall.AddRow(Paths.SqliteDatabase, "Tracks", new string('x', 1000), "ride.gpx");
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        var bytes = File.ReadAllBytes(Paths.SqliteDatabase);
+        Array.Fill(bytes, (byte)'Z', bytes.Length - 3 * 4096, 2 * 4096);
+        File.WriteAllBytes(Paths.SqliteDatabase, bytes);
+
+        var result = new Analyzer(Paths).Run();
+
+        Assert.Equal(Severity.Error, result.Overall);
+        Assert.Single(result.Findings, f => f.Title == L.T("F.Td8Unreadable.Title"));
+    }
+
+    [Fact]
     public void Track_file_left_in_the_old_archive_offers_relinking()
     {
         TempInstall.CreateDatabase(Paths.SqliteDatabase);

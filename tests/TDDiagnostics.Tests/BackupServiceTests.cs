@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.Json.Nodes;
 using TDDiagnostics.Core;
 
 namespace TDDiagnostics.Tests;
@@ -54,6 +55,25 @@ public sealed class BackupServiceTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Paths.FolderOf("Tracks"), "trip.gpx")));
         Assert.Equal("trip.gpx", Attachment(Paths.SqliteDatabase, tripId));
         Assert.Empty(Directory.GetFiles(Paths.BackupRoot, "Vor-Wiederherstellung-*"));
+    }
+
+    [Fact]
+    public void Outside_workspace_files_of_one_name_each_come_back_with_their_own_content()
+    {
+        TempInstall.CreateDatabase(Paths.SqliteDatabase);
+        string[] names = ["A", "B", "C"];
+        var files = names.Select(n => Path.Combine(install.Root, n, "trip.gpx")).ToList();
+        for (var i = 0; i < names.Length; i++)
+            TempInstall.WriteGpx(files[i], names[i]);
+        Directory.CreateDirectory(Path.GetDirectoryName(Workspace.FileOf(Paths))!);
+        File.WriteAllText(Workspace.FileOf(Paths), new JsonArray(files.Select(f => (JsonNode)new JsonObject { ["Filename"] = f }).ToArray()).ToJsonString());
+
+        new BackupService(Paths).Create(Zip, BackupParts.Documents);
+        files.ForEach(File.Delete);
+        new BackupService(Paths).Restore(Zip, BackupParts.Documents);
+
+        var restored = Workspace.ReadFilenames(Workspace.FileOf(Paths));
+        Assert.Equal(names, restored.Select(f => File.ReadAllText(f).Split("<name>")[1].Split("</name>")[0]));
     }
 
     [Fact]

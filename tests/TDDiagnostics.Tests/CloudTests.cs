@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using TDDiagnostics.Core;
 using TDDiagnostics.Core.Cloud;
@@ -75,6 +77,20 @@ public sealed class CloudTests : IDisposable
 
         Assert.Contains(L.T("C.W.Key"), snapshot.Warnings);
         Assert.Empty(snapshot.Items);
+    }
+
+    [Fact]
+    public async Task Unreachable_portal_gives_a_warning_and_keeps_the_own_items()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var closed = new UriBuilder(cloud.BaseAddress) { Port = ((IPEndPoint)probe.LocalEndpoint).Port }.ToString();
+        probe.Stop();
+
+        var snapshot = await new CloudClient(new FoundLicense(AccountKey, null), restBase: cloud.BaseAddress, portalBase: closed).FetchAsync();
+
+        Assert.StartsWith(L.T("C.W.Portal", ""), Assert.Single(snapshot.Warnings));
+        Assert.Equal(["m1", "o1", "o2"], snapshot.Items.Select(i => i.ItemId));
     }
 
     [Fact]

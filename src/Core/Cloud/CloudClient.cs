@@ -50,7 +50,11 @@ public sealed class CloudClient
     {
         var snapshot = new CloudSnapshot { ExpiresOn = license.ExpiresOn };
         progress?.Invoke(L.T("C.P.Status"));
-        await FetchPortalAsync(snapshot, ct);
+        // A portal that cannot be reached or answers unreadably costs a warning, not the legacy
+        // listing below.
+        try { await FetchPortalAsync(snapshot, ct); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        { snapshot.Warnings.Add(L.T("C.W.Portal", ex.Message)); }
 
         // Eigene Tracks/Routen zusätzlich über die alte REST-Schnittstelle: sie liefert die
         // Beschreibung unmittelbar nach dem Anlegen und die SAS-Adressen zum Laden.
@@ -94,12 +98,12 @@ public sealed class CloudClient
         try
         {
             // A non-success status from the portal falls through to the legacy path just like a
-            // transport error does.
+            // transport error or a timeout does.
             using var req = PortalRequest("api/tdd/gpx/" + Uri.EscapeDataString(item.ItemId));
             using var resp = await http.SendAsync(req, ct);
             if (resp.IsSuccessStatusCode) return await resp.Content.ReadAsStringAsync(ct);
         }
-        catch (HttpRequestException) { }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
         // Only own and own-shared entries have a legacy SAS download; every other area yields null
         // once the portal download has failed or thrown.
         if (item.Area != CloudArea.Mine && item.Area != CloudArea.MyShared) return null;

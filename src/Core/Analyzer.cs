@@ -116,7 +116,7 @@ public sealed class Analyzer
             }
             else
             {
-                var names = checkLocalDb ? LocalDb.RunSqlLocalDb("info MSSQLLocalDB")?.Item2 : null;
+                var names = checkLocalDb ? LocalDb.RunSqlLocalDb($"info {LocalDb.InstanceName}")?.Item2 : null;
                 result.Findings.Add(new Finding(Severity.Error, L.T("F.Td7Unreadable.Title"),
                     detail + "\n" + L.T("F.Error", ex.Message) +
                     (names != null ? "\n" + L.T("F.LocalDbInstance") + "\n" + names : "") + "\n" +

@@ -265,7 +265,7 @@ public sealed class BackupService(
         {
             using (var command = portable.CreateCommand())
             {
-                command.CommandText = CreateScript;
+                command.CommandText = TdSchema.SchemaDdl;
                 command.ExecuteNonQuery();
             }
 
@@ -489,7 +489,7 @@ public sealed class BackupService(
             return;
 
         SqlConnection.ClearAllPools();
-        LocalDb.RunSqlLocalDb("stop MSSQLLocalDB -k");
+        LocalDb.RunSqlLocalDb($"stop {LocalDb.InstanceName} -k");
     }
 
     /// <summary>
@@ -762,107 +762,4 @@ public sealed class BackupService(
         ".jpg", ".jpeg", ".png", ".gif", ".webp", ".heic", ".zip", ".tdb", ".pmtiles",
         ".mbtiles", ".tar", ".mp3", ".mp4", ".kmz", ".gz", ".7z"
     };
-
-    private const string CreateScript =
-        "CREATE TABLE IF NOT EXISTS \"POICategories\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"Name\" nvarchar COLLATE NOCASE,\n" +
-        "    \"ThumbnailName\" nvarchar COLLATE NOCASE\n" +
-        ");\n" +
-        "CREATE TABLE IF NOT EXISTS \"POIs\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"GUID\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Identifier\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Name\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Address\" nvarchar COLLATE NOCASE,\n" +
-        "    \"POITypeId\" int,\n" +
-        "    \"POICategoryId\" int,\n" +
-        "    \"Description\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Comment\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Phone\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Source\" nvarchar COLLATE NOCASE,\n" +
-        "    \"WebSite\" nvarchar COLLATE NOCASE,\n" +
-        "    \"ExifInfo\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Latitude\" float,\n" +
-        "    \"Longitude\" float,\n" +
-        "    \"Elevation\" float,\n" +
-        "    \"OriginalPathname\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Attachment\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Rating\" int,\n" +
-        "    \"HashTags\" nvarchar COLLATE NOCASE\n" +
-        ");\n" +
-        "CREATE TABLE IF NOT EXISTS \"POITypes\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"Name\" nvarchar COLLATE NOCASE,\n" +
-        "    \"ThumbnailName\" nvarchar COLLATE NOCASE\n" +
-        ");\n" +
-        "CREATE TABLE IF NOT EXISTS \"Routes\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"GUID\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Identifier\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Name\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Attachment\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Description\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Source\" nvarchar COLLATE NOCASE,\n" +
-        "    \"WebSite\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Start\" datetime,\n" +
-        "    \"End\" datetime,\n" +
-        "    \"DurationHours\" float,\n" +
-        "    \"Distance\" float,\n" +
-        "    \"StartLatitude\" float,\n" +
-        "    \"StartLongitude\" float,\n" +
-        "    \"EndLatitude\" float,\n" +
-        "    \"EndLongitude\" float,\n" +
-        "    \"PointCount\" int,\n" +
-        "    \"Rating\" int,\n" +
-        "    \"TopSpeed\" float,\n" +
-        "    \"AverageSpeed\" float,\n" +
-        "    \"Curves\" float,\n" +
-        "    \"Curviness\" float,\n" +
-        "    \"Difficulty\" int,\n" +
-        "    \"DifficultyDisplayText\" nvarchar COLLATE NOCASE,\n" +
-        "    \"ElevationMax\" float,\n" +
-        "    \"ElevationDeltaTotal\" float,\n" +
-        "    \"ElevationDeltaUp\" float,\n" +
-        "    \"ElevationDeltaDown\" float,\n" +
-        "    \"HashTags\" nvarchar COLLATE NOCASE\n" +
-        ");\n" +
-        "CREATE TABLE IF NOT EXISTS \"SupportedVersions\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"Version\" nvarchar COLLATE NOCASE NOT NULL\n" +
-        ");\n" +
-        "CREATE TABLE IF NOT EXISTS \"Tracks\" (\n" +
-        "    \"Id\" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,\n" +
-        "    \"GUID\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Identifier\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Name\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Attachment\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Description\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Source\" nvarchar COLLATE NOCASE,\n" +
-        "    \"WebSite\" nvarchar COLLATE NOCASE,\n" +
-        "    \"Start\" datetime,\n" +
-        "    \"End\" datetime,\n" +
-        "    \"DurationHours\" float,\n" +
-        "    \"Distance\" float,\n" +
-        "    \"TopSpeed\" float,\n" +
-        "    \"AverageSpeed\" float,\n" +
-        "    \"Curves\" float,\n" +
-        "    \"Curviness\" float,\n" +
-        "    \"Difficulty\" int,\n" +
-        "    \"DifficultyDisplayText\" nvarchar COLLATE NOCASE,\n" +
-        "    \"ElevationMax\" float,\n" +
-        "    \"ElevationDeltaTotal\" float,\n" +
-        "    \"ElevationDeltaUp\" float,\n" +
-        "    \"ElevationDeltaDown\" float,\n" +
-        "    \"StartLatitude\" float,\n" +
-        "    \"StartLongitude\" float,\n" +
-        "    \"EndLatitude\" float,\n" +
-        "    \"EndLongitude\" float,\n" +
-        "    \"PointCount\" int,\n" +
-        "    \"Rating\" int,\n" +
-        "    \"HashTags\" nvarchar COLLATE NOCASE\n" +
-        ");\n" +
-        "CREATE INDEX IF NOT EXISTS \"IDX_Name\" ON \"POIs\" (\"Name\");\n" +
-        "CREATE INDEX IF NOT EXISTS \"IDX_Latitude\" ON \"POIs\" (\"Latitude\");\n" +
-        "CREATE INDEX IF NOT EXISTS \"IDX_Longitude\" ON \"POIs\" (\"Longitude\");";
 }

@@ -119,109 +119,7 @@ public sealed class CrossgradeImporter
         if (createNew || !TdSqlite.IsInitialized(connection))
         {
             using var command = connection.CreateCommand();
-            command.CommandText = """
-                CREATE TABLE IF NOT EXISTS "POICategories" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "Name" nvarchar COLLATE NOCASE,
-                    "ThumbnailName" nvarchar COLLATE NOCASE
-                );
-                CREATE TABLE IF NOT EXISTS "POIs" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "GUID" nvarchar COLLATE NOCASE,
-                    "Identifier" nvarchar COLLATE NOCASE,
-                    "Name" nvarchar COLLATE NOCASE,
-                    "Address" nvarchar COLLATE NOCASE,
-                    "POITypeId" int,
-                    "POICategoryId" int,
-                    "Description" nvarchar COLLATE NOCASE,
-                    "Comment" nvarchar COLLATE NOCASE,
-                    "Phone" nvarchar COLLATE NOCASE,
-                    "Source" nvarchar COLLATE NOCASE,
-                    "WebSite" nvarchar COLLATE NOCASE,
-                    "ExifInfo" nvarchar COLLATE NOCASE,
-                    "Latitude" float,
-                    "Longitude" float,
-                    "Elevation" float,
-                    "OriginalPathname" nvarchar COLLATE NOCASE,
-                    "Attachment" nvarchar COLLATE NOCASE,
-                    "Rating" int,
-                    "HashTags" nvarchar COLLATE NOCASE
-                );
-                CREATE TABLE IF NOT EXISTS "POITypes" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "Name" nvarchar COLLATE NOCASE,
-                    "ThumbnailName" nvarchar COLLATE NOCASE
-                );
-                CREATE TABLE IF NOT EXISTS "Routes" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "GUID" nvarchar COLLATE NOCASE,
-                    "Identifier" nvarchar COLLATE NOCASE,
-                    "Name" nvarchar COLLATE NOCASE,
-                    "Attachment" nvarchar COLLATE NOCASE,
-                    "Description" nvarchar COLLATE NOCASE,
-                    "Source" nvarchar COLLATE NOCASE,
-                    "WebSite" nvarchar COLLATE NOCASE,
-                    "Start" datetime,
-                    "End" datetime,
-                    "DurationHours" float,
-                    "Distance" float,
-                    "StartLatitude" float,
-                    "StartLongitude" float,
-                    "EndLatitude" float,
-                    "EndLongitude" float,
-                    "PointCount" int,
-                    "Rating" int,
-                    "TopSpeed" float,
-                    "AverageSpeed" float,
-                    "Curves" float,
-                    "Curviness" float,
-                    "Difficulty" int,
-                    "DifficultyDisplayText" nvarchar COLLATE NOCASE,
-                    "ElevationMax" float,
-                    "ElevationDeltaTotal" float,
-                    "ElevationDeltaUp" float,
-                    "ElevationDeltaDown" float,
-                    "HashTags" nvarchar COLLATE NOCASE
-                );
-                CREATE TABLE IF NOT EXISTS "SupportedVersions" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "Version" nvarchar COLLATE NOCASE NOT NULL
-                );
-                CREATE TABLE IF NOT EXISTS "Tracks" (
-                    "Id" INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
-                    "GUID" nvarchar COLLATE NOCASE,
-                    "Identifier" nvarchar COLLATE NOCASE,
-                    "Name" nvarchar COLLATE NOCASE,
-                    "Attachment" nvarchar COLLATE NOCASE,
-                    "Description" nvarchar COLLATE NOCASE,
-                    "Source" nvarchar COLLATE NOCASE,
-                    "WebSite" nvarchar COLLATE NOCASE,
-                    "Start" datetime,
-                    "End" datetime,
-                    "DurationHours" float,
-                    "Distance" float,
-                    "TopSpeed" float,
-                    "AverageSpeed" float,
-                    "Curves" float,
-                    "Curviness" float,
-                    "Difficulty" int,
-                    "DifficultyDisplayText" nvarchar COLLATE NOCASE,
-                    "ElevationMax" float,
-                    "ElevationDeltaTotal" float,
-                    "ElevationDeltaUp" float,
-                    "ElevationDeltaDown" float,
-                    "StartLatitude" float,
-                    "StartLongitude" float,
-                    "EndLatitude" float,
-                    "EndLongitude" float,
-                    "PointCount" int,
-                    "Rating" int,
-                    "HashTags" nvarchar COLLATE NOCASE
-                );
-                CREATE INDEX IF NOT EXISTS "IDX_Name" ON "POIs" ("Name");
-                CREATE INDEX IF NOT EXISTS "IDX_Latitude" ON "POIs" ("Latitude");
-                CREATE INDEX IF NOT EXISTS "IDX_Longitude" ON "POIs" ("Longitude");
-                """;
+            command.CommandText = TdSchema.SchemaDdl;
             command.ExecuteNonQuery();
         }
         // All rows, type and category lookups and POI inserts share one transaction. If an
@@ -433,7 +331,7 @@ public sealed class CrossgradeImporter
             _ => kv.Value.GetRawText()
         }), StringComparer.OrdinalIgnoreCase);
 
-    // ───────────────────────────── eine der beiden ArchiV-Varianten → Archiv-Ordner
+    // ───────────────────────────── eine der beiden Archiv-Varianten → Archiv-Ordner
 
     private void ImportIntoArchive(CrossParts parts)
     {

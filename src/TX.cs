@@ -47,7 +47,7 @@ public sealed record HelpSection(string Title, string Body)
     };
 
     /// <summary>All help sections with their translated title/body.</summary>
-    public static System.Collections.Generic.List<HelpSection> All()
+    public static List<HelpSection> All()
         => Keys.Select(k => new HelpSection(L.T("Help." + k + ".Title"),
                                             L.T("Help." + k + ".Body"))).ToList();
 }

@@ -108,8 +108,8 @@ public sealed class Analyzer
             // Reading the old database failed. If running "info" returns null, LocalDB itself is
             // treated as unavailable; otherwise the instance is assumed broken and a restart is
             // offered.
-            var instance = checkLocalDb && LocalDb.RunSqlLocalDb("info") == null;
-            if (instance)
+            var noLocalDb = checkLocalDb && LocalDb.RunSqlLocalDb("info") == null;
+            if (noLocalDb)
             {
                 result.Findings.Add(new Finding(Severity.Error, L.T("F.NoLocalDb.Title"),
                     detail + "\n" + L.T("F.NoLocalDb.Detail")));
@@ -243,7 +243,7 @@ public sealed class Analyzer
 
     private void AnalyzeFiles(AnalysisResult result)
     {
-        var sound = Index(paths.Cache);
+        var cache = Index(paths.Cache);
         var issues = new List<FileIssue>();
         var inPlace = 0;
         using (var con = TdSqlite.Open(paths.SqliteDatabase, true))
@@ -264,7 +264,7 @@ public sealed class Analyzer
                     var name = reader.IsDBNull(1) ? "?" : Convert.ToString(reader.GetValue(1))!;
                     var guid = reader.IsDBNull(2) ? null : Convert.ToString(reader.GetValue(2));
                     var attachment = reader.IsDBNull(3) ? null : Convert.ToString(reader.GetValue(3));
-                    var issue = Classify(table, id, name, guid, attachment, targetIndex, legacyIndex, sound);
+                    var issue = Classify(table, id, name, guid, attachment, targetIndex, legacyIndex, cache);
                     if (issue == null) inPlace++;
                     else issues.Add(issue);
                 }

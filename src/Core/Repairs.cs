@@ -143,7 +143,7 @@ public sealed class Repairs
         // The copy keeps the schema of the active file; only its rows are replaced.
         File.Copy(paths.SqliteDatabase, rebuilding);
 
-        var seeds = new Dictionary<string, long>();
+        var copied = new Dictionary<string, long>();
         try
         {
             using (DbConnection source = openLegacy(mdf))
@@ -166,7 +166,7 @@ public sealed class Repairs
 
                     foreach (string table in TdPaths.AllTables)
                     {
-                        seeds[table] = CopyTable(source, target, transaction, table);
+                        copied[table] = CopyTable(source, target, transaction, table);
                     }
 
                     // Die Zeilenzahlen von Quelle und Ziel müssen übereinstimmen.
@@ -212,7 +212,7 @@ public sealed class Repairs
         }
 
         return L.T("R.Remigrated") + "\n" +
-               string.Join("\n", seeds.Select(kv => $"{kv.Key}: {kv.Value:N0}")) + "\n" +
+               string.Join("\n", copied.Select(kv => $"{kv.Key}: {kv.Value:N0}")) + "\n" +
                L.T("R.PreviousIn", folder);
     }
 
@@ -235,7 +235,7 @@ public sealed class Repairs
     }
 
     /// <summary>
-    /// Returns the number of rows inserted, which becomes the seed count reported for the table.
+    /// Returns the number of rows inserted, which is reported for the table.
     /// </summary>
     internal static long CopyTable(DbConnection source, SqliteConnection target, SqliteTransaction transaction, string table)
     {

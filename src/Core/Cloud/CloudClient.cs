@@ -137,7 +137,7 @@ public sealed class CloudClient
             if (statusResp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             { snapshot.Warnings.Add(L.T("C.W.Key")); return; }
             if (!statusResp.IsSuccessStatusCode)
-            { snapshot.Warnings.Add(L.T("C.W.Portal0", (int)statusResp.StatusCode)); return; }
+            { snapshot.Warnings.Add(L.T("C.W.PortalStatus", (int)statusResp.StatusCode)); return; }
             var status = await statusResp.Content.ReadFromJsonAsync<PortalStatus>(Json, ct);
             // The portal's remaining days fill ExpiresOn only when the license itself gave no
             // date, e.g. RemainingDays 30 yields now plus 30 days.
@@ -150,7 +150,7 @@ public sealed class CloudClient
         using (var allResp = await http.SendAsync(allReq, ct))
         {
             if (!allResp.IsSuccessStatusCode)
-            { snapshot.Warnings.Add(L.T("C.W.Portal0", (int)allResp.StatusCode)); return; }
+            { snapshot.Warnings.Add(L.T("C.W.PortalStatus", (int)allResp.StatusCode)); return; }
             items = await allResp.Content.ReadFromJsonAsync<PortalItems>(Json, ct);
         }
         // A null body after a success status adds no warning; the snapshot then holds only what

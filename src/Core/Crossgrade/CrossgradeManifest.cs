@@ -214,7 +214,7 @@ public static class SettingsStore
         {
             // An existing file that cannot be parsed is an error instead of being replaced,
             // because replacing it would lose every key this code does not manage.
-            root = SettingsStore.ReadJson(json) ?? throw new InvalidDataException(L.T("X.SettingsUnreadable", json));
+            root = ReadJson(json) ?? throw new InvalidDataException(L.T("X.SettingsUnreadable", json));
         }
         else
         {
